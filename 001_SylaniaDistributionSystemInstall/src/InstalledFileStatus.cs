@@ -14,4 +14,8 @@ public enum InstalledFileStatus
 	/// Resume required, but if disk change is required, file needs to be discarded
 	/// </summary>
 	Updating = 1,
+	/// <summary>
+	/// Space is reserved on disk but no data is written yet
+	/// </summary>
+	Preallocated = 2,
 }

@@ -119,7 +119,7 @@ public class UpdatePlanner
 					// differs from the manifest, with an empty chunk list.
 					if (outdatedChunks.Count == 0)
 					{
-						if (installedFile.FileSize != manifestFile.FileSize || installedFile.FileHash != manifestFile.FileHash)
+						if ((ulong)installedFile.FileSize != manifestFile.FileSize || installedFile.FileHash != manifestFile.FileHash)
 						{
 							updatePlan.UpdateFiles.Add(new FileUpdate(filePath, manifestFile.FileHash, manifestFile.FileSize, manifestFile.LastModifiedTime,
 								installUnit.DepotId, [], chunksToRemove));

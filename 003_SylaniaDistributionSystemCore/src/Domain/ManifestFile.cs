@@ -1,0 +1,26 @@
+using ProtoBuf;
+
+namespace Sylania.DistributionSystem.Core.Domain;
+
+/// <summary>
+/// One file of a manifest; RelativePath uses '/' separators and FileHash is the XxHash64 of the
+/// whole file.
+/// </summary>
+[ProtoContract]
+public class ManifestFile
+{
+    [ProtoMember(1)]
+    public string RelativePath { get; set; } = string.Empty;
+
+    [ProtoMember(2)]
+    public ulong FileHash { get; set; }
+
+    [ProtoMember(3)]
+    public ulong FileSize { get; set; }
+
+    [ProtoMember(4, DataFormat = DataFormat.WellKnown)]
+    public DateTime LastModifiedTime { get; set; }
+
+    [ProtoMember(5)]
+    public List<ManifestChunk> Chunks { get; set; } = [];
+}
