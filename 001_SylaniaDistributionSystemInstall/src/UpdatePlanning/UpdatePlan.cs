@@ -10,6 +10,11 @@ public sealed record UpdatePlan
     public List<DownloadRequest> DownloadRequests { get; } = [];
 
     /// <summary>
+    /// The depots of the install units that this plan was made from.
+    /// </summary>
+    public List<Guid> DepotIds { get; } = [];
+
+    /// <summary>
     /// Summing as decimal avoids ulong wraparound; the cast to long throws if the total exceeds
     /// long.MaxValue.
     /// </summary>

@@ -45,6 +45,7 @@ public class UpdatePlanner
 		{
 			PackageId = packageUpdate.PackageId
 		};
+		updatePlan.DepotIds.AddRange(packageUpdate.InstallUnits.Select(u => u.DepotId));
 
 		_logger.LogInformation("Performing quick validation of the package cache");
 		var quickValidateStopwatch = Stopwatch.StartNew();

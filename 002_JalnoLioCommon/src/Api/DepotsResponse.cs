@@ -1,0 +1,3 @@
+namespace JalnoLio.Common.Api;
+
+public record DepotsResponse(List<DepotDto> Depots);

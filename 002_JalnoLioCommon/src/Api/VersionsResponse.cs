@@ -1,0 +1,3 @@
+namespace JalnoLio.Common.Api;
+
+public record VersionsResponse(List<VersionDto> Versions);
