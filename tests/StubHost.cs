@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using DistributionServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,6 +22,7 @@ public sealed class StubHost : IAsyncDisposable
     public string Content => Path.Combine(Root, "content");
     public string PackagesPath => Path.Combine(Root, "packages");
     public Uri Address { get; private set; } = null!;
+    public ConcurrentQueue<string> Requests { get; } = new();
 
     public void Write(string version, Guid depot, string relativePath, byte[] bytes)
     {
@@ -32,6 +34,11 @@ public sealed class StubHost : IAsyncDisposable
     public async Task StartAsync()
     {
         _app = StubServer.Build(Content, ["--urls", "http://127.0.0.1:0"]);
+        _app.Use((context, next) =>
+        {
+            Requests.Enqueue(context.Request.Path);
+            return next();
+        });
         await _app.StartAsync();
         Address = new Uri(_app.Urls.First() + "/");
     }
