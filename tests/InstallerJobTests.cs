@@ -140,4 +140,25 @@ public class InstallerJobTests
 
         Assert.Equal(large, (await PlanAsync(installer, update)).UpdateFiles.Single().FullPath.FullName);
     }
+
+    [Fact]
+    public async Task PackageDatabase_ADamagedFileIsRebuiltAndTheWorkingDirectoryIsLeftAlone()
+    {
+        await using var host = new StubHost();
+        await using var installer = host.CreateInstaller();
+        var packageId = $"pkg-{Guid.NewGuid():N}";
+        File.WriteAllText(Path.Combine(host.PackagesPath, packageId + ".db"), "not a database");
+        File.WriteAllText(packageId + ".db", "a file of someone else's");
+        try
+        {
+            await using var factory = installer.GetRequiredService<IPackageDbContextFactoryBuilder>().CreateDbContextFactory(packageId);
+            await using var context = factory.CreateDbContext();
+            Assert.Empty(context.InstalledFiles);
+            Assert.True(File.Exists(packageId + ".db"));
+        }
+        finally
+        {
+            File.Delete(packageId + ".db");
+        }
+    }
 }

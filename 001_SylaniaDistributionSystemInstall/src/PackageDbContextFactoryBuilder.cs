@@ -26,7 +26,7 @@ public sealed class PackageDbContextFactoryBuilder : IPackageDbContextFactoryBui
     public IPackageDbContextFactory CreateDbContextFactory(string packageId)
     {
         var optionsBuilder = new DbContextOptionsBuilder<PackageDbContext>();
-        var databasePath = $"{packageId}.db";
+        var databasePath = Path.Combine(_packagesDbPath, $"{packageId}.db");
 
         // Tries to read one row; any failure, including an empty table, leads to the database
         // being deleted and recreated.
@@ -40,8 +40,6 @@ public sealed class PackageDbContextFactoryBuilder : IPackageDbContextFactoryBui
             catch (Exception ex)
             {
                 _logger.LogError("Unable to open database: {Error}. Initializing a new database", ex.Message);
-                // This relative name resolves against the working directory, not the packages
-                // folder.
                 if (File.Exists(databasePath))
                     File.Delete(databasePath);
 
@@ -75,7 +73,7 @@ public sealed class PackageDbContextFactoryBuilder : IPackageDbContextFactoryBui
         }
         else
         {
-            var fullPath = Path.Combine(_packagesDbPath, databasePath);
+            var fullPath = databasePath;
             // Shared cache with pooling turned off.
             var csb = new SqliteConnectionStringBuilder
             {
