@@ -1,3 +1,4 @@
+// Part of the stand-in for the maker's distribution server (see Program.cs); not the real server.
 namespace DistributionServer;
 
 /// <summary>
