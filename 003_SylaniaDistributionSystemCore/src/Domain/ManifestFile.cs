@@ -18,7 +18,10 @@ public class ManifestFile
     [ProtoMember(3)]
     public ulong FileSize { get; set; }
 
-    [ProtoMember(4, DataFormat = DataFormat.WellKnown)]
+    /// <summary>
+    /// A protobuf Timestamp, read back as UTC.
+    /// </summary>
+    [ProtoMember(4), CompatibilityLevel(CompatibilityLevel.Level240)]
     public DateTime LastModifiedTime { get; set; }
 
     [ProtoMember(5)]
