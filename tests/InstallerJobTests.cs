@@ -51,8 +51,10 @@ public class InstallerJobTests
         Assert.Empty(again.RemoveFiles);
     }
 
-    [Fact]
-    public async Task Update_DownloadsOnlyChangedChunksAndRemovesDroppedFiles()
+    [Theory]
+    [InlineData(PackageDbMode.SqliteFile)]
+    [InlineData(PackageDbMode.InMemory)]
+    public async Task Update_DownloadsOnlyChangedChunksAndRemovesDroppedFiles(PackageDbMode mode)
     {
         await using var host = new StubHost();
         WriteVersion1(host, Depot);
@@ -63,7 +65,7 @@ public class InstallerJobTests
         host.Write("2.0.0", Depot, "data/empty.txt", []);
         host.Write("2.0.0", Depot, "data/added.txt", "new in two"u8.ToArray());
         await host.StartAsync();
-        await using var installer = host.CreateInstaller();
+        await using var installer = host.CreateInstaller(mode);
         var target = Path.Combine(host.Root, "install");
         await InstallAsync(installer, await host.GetUpdateAsync("1.0.0", (Depot, target)));
 
@@ -80,6 +82,9 @@ public class InstallerJobTests
 
         Assert.False(File.Exists(Path.Combine(target, "data/old.txt")));
         StubHost.AssertSameTree(Path.Combine(host.Content, "2.0.0", Depot.ToString()), target);
+        var again = await PlanAsync(installer, update);
+        Assert.Empty(again.UpdateFiles);
+        Assert.Empty(again.RemoveFiles);
     }
 
     [Fact]

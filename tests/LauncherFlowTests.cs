@@ -116,7 +116,7 @@ public class LauncherFlowTests : IAsyncLifetime
         await _updates.UninstallProduct(_owned);
 
         Assert.Null(_owned.Instance);
-        Assert.Empty(Directory.GetFiles(InstallFolder, "*", SearchOption.AllDirectories));
+        Assert.False(Directory.Exists(InstallFolder));
         await WaitFor(() => _owned.State as PackageAvailableState);
     }
 }

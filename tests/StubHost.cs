@@ -50,11 +50,12 @@ public sealed class StubHost : IAsyncDisposable
         return Serializer.Deserialize<Manifest>(stream);
     }
 
-    public ServiceProvider CreateInstaller() => new ServiceCollection().AddLogging()
+    public ServiceProvider CreateInstaller(PackageDbMode mode = PackageDbMode.SqliteFile) => new ServiceCollection().AddLogging()
         .RegisterInstallerServices(o =>
         {
             o.BundleBaseAddress = Address;
             o.PackagesConfigPath = PackagesPath;
+            o.PackageDbMode = mode;
         }).BuildServiceProvider();
 
     public async Task<PackageUpdate> GetUpdateAsync(string version, params (Guid Depot, string InstallPath)[] depots)

@@ -21,6 +21,7 @@ public class PackageDbContext : DbContext
         modelBuilder.Entity<InstalledFile>(entity =>
         {
             entity.HasKey(f => f.PathId);
+            entity.Property(f => f.PathId).ValueGeneratedNever();
             entity.HasIndex(f => f.FullPath);
             // Paths are stored as their full string form and rebuilt as UPath when read.
             entity.Property(f => f.FullPath)

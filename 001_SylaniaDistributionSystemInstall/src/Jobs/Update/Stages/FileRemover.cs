@@ -42,7 +42,16 @@ public sealed class FileRemover {
 
         // The write is queued, not awaited to completion, so the timing below may not include the
         // database delete.
-        await dbWriter.QueueWriteAsync(async (dbContext, token) => { await dbContext.InstalledFiles.Where(f => pathIds.Contains(f.PathId)).ExecuteDeleteAsync(token); });
+        await dbWriter.QueueWriteAsync(async (dbContext, token) => {
+            IQueryable<InstalledFile> removed = dbContext.InstalledFiles.Where(f => pathIds.Contains(f.PathId));
+            // The InMemory provider has no ExecuteDelete, so its rows are loaded and removed instead.
+            if (dbContext.Database.IsInMemory()) {
+                dbContext.InstalledFiles.RemoveRange(await removed.Include(f => f.InstalledChunks).ToListAsync(token));
+                await dbContext.SaveChangesAsync(token);
+            } else {
+                await removed.ExecuteDeleteAsync(token);
+            }
+        });
         _logger.LogDebug("Files Deleted {Count}", fileDeletes.Count);
         TimeSpan deletionTime = Stopwatch.GetElapsedTime(startTime);
         statsReporter.ReportCompletionTime("File Remover", deletionTime);

@@ -19,6 +19,9 @@ public class A32XBinariesConfiguration : IDepotConfig
     public Task RunUninstallConfigurationAsync(DepotPath depotPath)
     {
         File.Delete(GetVersionFilePath(depotPath));
+        // The uninstaller's folder clean-up ran while the version file was still here.
+        if (Directory.Exists(depotPath.Path) && !Directory.EnumerateFileSystemEntries(depotPath.Path).Any())
+            Directory.Delete(depotPath.Path);
         return Task.CompletedTask;
     }
 
