@@ -1,8 +1,11 @@
+using System.Net;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Sylania.DistributionSystem.Installer;
 using Sylania.DistributionSystem.Installer.Jobs.Uninstalling;
 using Sylania.DistributionSystem.Installer.Jobs.Update;
 using Sylania.DistributionSystem.Installer.UpdatePlanning;
+using Zio;
 
 namespace Sylania.Tests;
 
@@ -88,6 +91,24 @@ public class InstallerJobTests
     }
 
     [Fact]
+    public async Task Install_FailsWhenABundleCannotBeDownloaded()
+    {
+        await using var host = new StubHost();
+        await using var other = new StubHost();
+        WriteVersion1(host, Depot);
+        other.Write("1.0.0", OtherDepot, "other.txt", "on another server only"u8.ToArray());
+        await host.StartAsync();
+        await other.StartAsync();
+        await using var installer = host.CreateInstaller();
+        var update = await host.GetUpdateAsync("1.0.0", (Depot, Path.Combine(host.Root, "a")));
+        update.InstallUnits.Add(new InstallUnit { Manifest = await other.GetManifestAsync("1.0.0", OtherDepot), DepotId = OtherDepot, FullInstallPath = (UPath)Path.Combine(host.Root, "b") });
+
+        var error = await Record.ExceptionAsync(() => InstallAsync(installer, update));
+
+        Assert.Equal(HttpStatusCode.NotFound, Assert.IsType<HttpRequestException>(error).StatusCode);
+    }
+
+    [Fact]
     public async Task Uninstall_RemovesFilesAndFoldersAndKeepsTheDatabaseWhileAnotherDepotRemains()
     {
         await using var host = new StubHost();
@@ -97,6 +118,14 @@ public class InstallerJobTests
         await using var installer = host.CreateInstaller();
         var target = Path.Combine(host.Root, "install", "main");
         var otherTarget = Path.Combine(host.Root, "other");
+        await InstallAsync(installer, await host.GetUpdateAsync("1.0.0", (OtherDepot, otherTarget)));
+        // A folder an earlier run recorded under the id that "install" hashes to in this process.
+        await using (var factory = installer.GetRequiredService<IPackageDbContextFactoryBuilder>().CreateDbContextFactory("pkg"))
+        await using (var context = factory.CreateDbContext())
+        {
+            context.InstalledDirs.Add(new InstalledDir { Id = ((UPath)Path.Combine(host.Root, "install")).GetHashCode(), DepotId = OtherDepot, FullPath = (UPath)Path.Combine(host.Root, "gone") });
+            await context.SaveChangesAsync();
+        }
         await InstallAsync(installer, await host.GetUpdateAsync("1.0.0", (Depot, target), (OtherDepot, otherTarget)));
         var database = Path.Combine(host.PackagesPath, "pkg.db");
 
@@ -147,7 +176,7 @@ public class InstallerJobTests
     }
 
     [Fact]
-    public async Task PackageDatabase_ADamagedFileIsRebuiltAndTheWorkingDirectoryIsLeftAlone()
+    public async Task PackageDatabase_ADamagedFileIsRebuiltAndTheWorkingDirectoryIsLeftAloneAndAnInMemoryOneKeepsItsTables()
     {
         await using var host = new StubHost();
         await using var installer = host.CreateInstaller();
@@ -165,5 +194,11 @@ public class InstallerJobTests
         {
             File.Delete(packageId + ".db");
         }
+
+        await using var memoryInstaller = host.CreateInstaller(PackageDbMode.SqliteInMemory);
+        await using var memoryFactory = memoryInstaller.GetRequiredService<IPackageDbContextFactoryBuilder>().CreateDbContextFactory(packageId);
+        SqliteConnection.ClearAllPools();
+        await using var memoryContext = memoryFactory.CreateDbContext();
+        Assert.Empty(memoryContext.InstalledFiles);
     }
 }

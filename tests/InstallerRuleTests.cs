@@ -52,4 +52,17 @@ public class InstallerRuleTests
         Assert.Throws<Exception>(() => Process(hash + 1, (ulong)raw.Length));
         Assert.Throws<Exception>(() => Process(hash, (ulong)raw.Length + 5));
     }
+
+    [Fact]
+    public async Task ChunkStore_WakesEveryWaiterOnTheSameChunks()
+    {
+        var store = new ChunkStore([]);
+        var first = store.WaitForChunksAsync([1, 2]);
+        var second = store.WaitForChunksAsync([2, 1]);
+
+        store.Add(1, new ArrayChunkData(ChunkStore.GetChunkBuffer(1), 1));
+        store.Add(2, new ArrayChunkData(ChunkStore.GetChunkBuffer(1), 1));
+
+        await Task.WhenAll(first, second).WaitAsync(TimeSpan.FromSeconds(5));
+    }
 }

@@ -4,13 +4,13 @@ using Microsoft.EntityFrameworkCore;
 namespace Sylania.DistributionSystem.Installer;
 
 /// <summary>
-/// Hands out contexts over shared options and, for file databases, owns one open connection.
+/// Hands out contexts over shared options and, for SQLite databases, owns one open connection.
 /// </summary>
 public sealed class PackageDbContextFactory : IPackageDbContextFactory, IAsyncDisposable, IDisposable
 {
     private readonly DbContextOptionsBuilder<PackageDbContext> _optionsBuilder;
     /// <summary>
-    /// Null for the in-memory modes; when set, it is held open until this factory is disposed.
+    /// Null for the InMemory mode; when set, it is held open until this factory is disposed.
     /// </summary>
     private readonly SqliteConnection? _sqliteConnection;
 

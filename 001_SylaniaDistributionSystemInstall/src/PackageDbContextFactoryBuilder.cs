@@ -32,7 +32,7 @@ public sealed class PackageDbContextFactoryBuilder : IPackageDbContextFactoryBui
         // being deleted and recreated.
         void CheckExistence()
         {
-            var context = new PackageDbContext(optionsBuilder.Options);
+            using var context = new PackageDbContext(optionsBuilder.Options);
             try
             {
                 _ = context.InstalledFiles.First();
@@ -67,9 +67,13 @@ public sealed class PackageDbContextFactoryBuilder : IPackageDbContextFactoryBui
         }
         else if (_packageDbMode is PackageDbMode.SqliteInMemory)
         {
-            // A shared-cache in-memory database exists only while a connection to it stays open.
-            optionsBuilder.UseSqlite("Data Source=file::memory:?cache=shared");
+            // A shared-cache in-memory database exists only while a connection to it stays open,
+            // so the factory holds this one open.
+            var connection = new SqliteConnection("Data Source=file::memory:?cache=shared");
+            connection.Open();
+            optionsBuilder.UseSqlite(connection.ConnectionString);
             CheckExistence();
+            return new PackageDbContextFactory(optionsBuilder, connection);
         }
         else
         {

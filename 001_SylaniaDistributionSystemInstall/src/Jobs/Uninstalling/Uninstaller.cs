@@ -41,8 +41,8 @@ public sealed class Uninstaller {
                                        _logger.LogError("Retry {RetryCount} encountered an exception: {Message}", retryCount, exception.Message);
                                    });
 
-        IPackageDbContextFactory packageDbContextFactory = _packageDbContextFactoryBuilder.CreateDbContextFactory(job.PackageId);
-        PackageDbContext         dbContext               = packageDbContextFactory.CreateDbContext();
+        await using IPackageDbContextFactory packageDbContextFactory = _packageDbContextFactoryBuilder.CreateDbContextFactory(job.PackageId);
+        await using PackageDbContext         dbContext               = packageDbContextFactory.CreateDbContext();
         var files = await dbContext.InstalledFiles.Where(s => job.DepotIds.Contains(s.DepotId))
                                    .ToListAsync();
 

@@ -109,11 +109,9 @@ public sealed class ChunkStore
 	public async Task WaitForChunksAsync(List<ulong> requiredChunks, CancellationToken cancellationToken = default)
 	{
 		// Hashes are sorted so the same set gives the same key; two waiters on the same set share
-		// that key, and the later one overwrites the earlier entry.
+		// that key and its completion source.
 		var key = string.Join(",", requiredChunks.OrderBy(c => c));
-		var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-
-		_completionSources[key] = tcs;
+		var tcs = _completionSources.GetOrAdd(key, _ => new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously));
 		cancellationToken.Register(() =>
 		{
 			if (tcs.TrySetCanceled())

@@ -54,14 +54,15 @@ public sealed class DownloadSpeedCalculator
 			}
 
 			// Example: 5,000,000 bytes over 1.25 s gives 4,000,000 bytes per second.
-			var bytesPerSecond = _totalBytesDownloaded / elapsedSeconds;
+			var bytesDownloaded = Interlocked.Read(ref _totalBytesDownloaded);
+			var bytesPerSecond = bytesDownloaded / elapsedSeconds;
 			if (_speedHistory.Count >= historySize)
 			{
 				_speedHistory.TryDequeue(out _);
 			}
 			_speedHistory.Enqueue(bytesPerSecond);
-			// Bytes reported between the read above and this reset are lost from the next sample.
-			_totalBytesDownloaded = 0;
+			// Only the bytes read above are taken off, so bytes reported since count in the next sample.
+			Interlocked.Add(ref _totalBytesDownloaded, -bytesDownloaded);
 		}
 	}
 

@@ -63,6 +63,7 @@ public sealed class UpdatePipeline(
 
         var compressorManagerTask = _compressionManager.StartAsync(downloaderChannel.Reader, decompressorChanel.Writer,
             statsReporter, downloadSpeedCalculator, chunkStore, 3, cancellationToken);
+        var stages = new[] { downloader, compressorManagerTask }.WhenAllOrFaulted();
 
         // One 64 MiB buffer (67108864 bytes) is reused for every slice, so a slice must fit within
         // it.
@@ -77,77 +78,85 @@ public sealed class UpdatePipeline(
             }).AddTimeout(TimeSpan.FromSeconds(60))
             .Build();
 
-        foreach (var fileUpdate in plan.UpdateFiles)
+        try
         {
-            var directoryPath = fileUpdate.FullPath.GetDirectory();
-            // Only directories made here are recorded, so ones that existed before the update are
-            // never tracked as installed by it.
-            var createdDirs = CreateDirectoriesAndTrack(directoryPath);
-            if (createdDirs.Any())
-                await dbWriter.QueueWriteAsync(async (context, token) =>
-                {
-                    foreach (var dir in createdDirs)
+            foreach (var fileUpdate in plan.UpdateFiles)
+            {
+                var directoryPath = fileUpdate.FullPath.GetDirectory();
+                // Only directories made here are recorded, so ones that existed before the update are
+                // never tracked as installed by it.
+                var createdDirs = CreateDirectoriesAndTrack(directoryPath);
+                if (createdDirs.Any())
+                    await dbWriter.QueueWriteAsync(async (context, token) =>
                     {
-                        // The id is the path's hash code, so the lookup below skips directories
-                        // already recorded under the same hash.
-                        var id = dir.GetHashCode();
-                        if ((await context.InstalledDirs.FindAsync(id)) is not null)
-                            continue;
-                        InstalledDir installedDir = new()
+                        foreach (var dir in createdDirs)
                         {
-                            DepotId = fileUpdate.DepotId,
-                            FullPath = dir,
-                            Id = dir.GetHashCode()
-                        };
+                            // Looked up by path, so directories already recorded, in this run or an
+                            // earlier one, are skipped; the id is given by the database.
+                            if (await context.InstalledDirs.AnyAsync(d => d.FullPath == dir, token))
+                                continue;
+                            InstalledDir installedDir = new()
+                            {
+                                DepotId = fileUpdate.DepotId,
+                                FullPath = dir
+                            };
 
-                        context.InstalledDirs.Add(installedDir);
-                        // Saving after each add makes the next FindAsync see the row just
-                        // inserted.
-                        await context.SaveChangesAsync(token);
-                    }
-                });
-            var file = fileRetryPipeline.Execute(() =>
-            {
-                return _fileSystem.OpenFile(fileUpdate.FullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite,
-                    FileShare.ReadWrite);
-            });
-
-            try
-            {
-                foreach (var slice in fileUpdate.Slices)
+                            context.InstalledDirs.Add(installedDir);
+                            // Saving after each add makes the next lookup see the row just
+                            // inserted.
+                            await context.SaveChangesAsync(token);
+                        }
+                    });
+                var file = fileRetryPipeline.Execute(() =>
                 {
-                    var chunkHashes = slice.Chunks.Select(x => x.ChunkHash).ToList();
-                    // Writing blocks until every chunk of the slice is in the store, so files are
-                    // written in plan order however downloads finish.
-                    await chunkStore.WaitForChunksAsync(chunkHashes, cancellationToken);
-                    await _sliceWriter.WriteSliceAsync(file,
-                        fileUpdate.FullPath,
-                        slice,
-                        sliceBuffer.Memory,
-                        dbWriter,
-                        statsReporter,
-                        chunkStore,
-                        cancellationToken);
+                    return _fileSystem.OpenFile(fileUpdate.FullPath, FileMode.OpenOrCreate, FileAccess.ReadWrite,
+                        FileShare.ReadWrite);
+                });
+
+                try
+                {
+                    foreach (var slice in fileUpdate.Slices)
+                    {
+                        var chunkHashes = slice.Chunks.Select(x => x.ChunkHash).ToList();
+                        // Writing blocks until every chunk of the slice is in the store, so files are
+                        // written in plan order however downloads finish.
+                        // A failed download or decompression ends the wait with its error.
+                        var chunksReady = chunkStore.WaitForChunksAsync(chunkHashes, cancellationToken);
+                        await await Task.WhenAny(chunksReady, stages);
+                        await chunksReady;
+                        await _sliceWriter.WriteSliceAsync(file,
+                            fileUpdate.FullPath,
+                            slice,
+                            sliceBuffer.Memory,
+                            dbWriter,
+                            statsReporter,
+                            chunkStore,
+                            cancellationToken);
+                    }
+
+                    await _fileFinalizer.FinalizeFileAsync(file, fileUpdate, dbWriter, statsReporter, cancellationToken);
                 }
+                finally
+                {
+                    if (file is not null)
+                        await file.DisposeAsync();
+                }
+            }
 
-                await _fileFinalizer.FinalizeFileAsync(file, fileUpdate, dbWriter, statsReporter, cancellationToken);
-            }
-            finally
-            {
-                if (file is not null)
-                    await file.DisposeAsync();
-            }
+            // Waits for the download and decompression stages only after all files are written; their
+            // errors surface here, or end a wait for chunks above.
+            await stages;
+
+            // Obsolete files are removed only after every update file is written, and before the
+            // database writer is stopped so its changes can still be queued.
+            await _fileRemover.RemoveFilesAsync(statsReporter, plan.RemoveFiles, dbWriter);
         }
-
-        // Waits for the download and decompression stages only after all files are written; their
-        // errors surface here.
-        await new[] { downloader, compressorManagerTask }.WhenAllOrFaulted();
-
-        // Obsolete files are removed only after every update file is written, and before the
-        // database writer is stopped so its changes can still be queued.
-        await _fileRemover.RemoveFilesAsync(statsReporter, plan.RemoveFiles, dbWriter);
-        dbWriter.Stop();
-        downloadSpeedCalculator.Stop();
+        finally
+        {
+            // Stopped on failure too, so neither background task outlives the update.
+            dbWriter.Stop();
+            downloadSpeedCalculator.Stop();
+        }
 
         // Stop only signals the background tasks; awaiting them lets queued database work finish
         // before timings are logged.

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Polly;
 using Polly.Retry;
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Threading.Channels;
 
@@ -26,14 +27,15 @@ public class BundleRangeDownloader : IDisposable
 
     public BundleRangeDownloader(HttpClient httpClient, ILogger<BundleRangeDownloader> logger)
     {
-        // Retries network failures and timeouts without a count limit, with a jittered ten-second
-        // delay, until the overall one-hour timeout or cancellation ends them.
+        // Retries network failures, timeouts and transient error statuses without a count limit, with
+        // a jittered ten-second delay, until the overall one-hour timeout or cancellation ends them.
         _httpRetryPipeline = new ResiliencePipelineBuilder()
             .AddRetry(new RetryStrategyOptions()
             {
                 ShouldHandle = new PredicateBuilder().Handle<TaskCanceledException>().
                                                         Handle<TimeoutException>()
-                                                        .Handle<HttpRequestException>(),
+                                                        .Handle<HttpRequestException>(e => e.StatusCode is null or HttpStatusCode.RequestTimeout
+                                                            or HttpStatusCode.TooManyRequests or >= HttpStatusCode.InternalServerError),
                 Delay = TimeSpan.FromSeconds(10),
                 MaxRetryAttempts = int.MaxValue,
                 UseJitter = true
@@ -79,8 +81,7 @@ public class BundleRangeDownloader : IDisposable
                 },
                 async (request, token) =>
                 {
-                    // A failed request is logged and skipped, so its chunks never reach the
-                    // channel.
+                    // A failed request is logged and ends the download with its error.
                     try
                     {
                         var data = await DownloadChunkData(request, token);
@@ -93,6 +94,7 @@ public class BundleRangeDownloader : IDisposable
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "An Error occured in the downloader");
+                        throw;
                     }
 
                     Interlocked.Increment(ref requestsCompleted);
@@ -102,14 +104,16 @@ public class BundleRangeDownloader : IDisposable
 
             var duraiton = Stopwatch.GetElapsedTime(startTime);
             statsReporter.ReportCompletionTime("Downloader", duraiton);
-            // Completing the writer tells the decompressors that no more data follows; it is
-            // skipped if an error leaves the outer block early.
+            // Completing the writer tells the decompressors that no more data follows; on an error
+            // the catch below completes it.
             output.Complete();
             _logger.LogDebug("Downloader Finished in {Time:c}", duraiton);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error occured while downloading");
+            output.TryComplete();
+            throw;
         }
     }
 
@@ -126,6 +130,10 @@ public class BundleRangeDownloader : IDisposable
         var contentLength = response.Content.Headers.ContentLength;
         // Each size is cast to int before summing, so the expected total must fit in an int.
         var expectedLength = request.ChunkRanges.Sum(x => (int)x.CompressedSize);
+
+        // A response that fails these checks is disposed, as no consumer will read it.
+        if (!contentLength.HasValue || contentLength.Value != expectedLength)
+            response.Dispose();
 
         if (!contentLength.HasValue)
             throw new Exception("null totalbyutes");
@@ -158,6 +166,8 @@ public class BundleRangeDownloader : IDisposable
                     { "Range", $"bytes={request.From}-{request.Until - 1}" }
                 }
         }, cancellationToken);
+        if (!response.IsSuccessStatusCode)
+            response.Dispose();
         response.EnsureSuccessStatusCode();
         return response;
     }
