@@ -79,6 +79,8 @@ public class LauncherFlowTests : IAsyncLifetime
         Assert.Equal(2, available.UpdatePlan.UpdateFiles.Count);
         Assert.IsType<NotOwnedState>(_notOwned.State);
 
+        _updates.VersionOverride = "9.9.9";
+        await Assert.ThrowsAsync<InvalidOperationException>(_updates.FetchLatestAndScan);
         _updates.VersionOverride = "1.0.0";
         await _updates.FetchLatestAndScan();
         Assert.Equal(new Version(1, 0, 0), Assert.IsType<PackageAvailableState>(_owned.State).Version);

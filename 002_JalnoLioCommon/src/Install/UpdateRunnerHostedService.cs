@@ -53,7 +53,7 @@ public class UpdateRunnerHostedService : BackgroundService
       statsReporter.SetPlan(queueItem.UpdatePlan);
       // Linked to the host token so a shutdown cancels both the pipeline and the progress loop;
       // cancelling this source alone leaves the host running.
-      var cts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+      using var cts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
 
       var progressTask = Task.Run(async () =>
       {
@@ -61,12 +61,13 @@ public class UpdateRunnerHostedService : BackgroundService
         {
           var progressSnapshot = statsReporter.Report();
 
-          // Double division never throws: a zero total gives NaN or infinity instead of an
-          // exception.
-          var downloadPercentage = (double)progressSnapshot.CurrentBytesDownloaded /
+          // A part with a zero total has nothing left to do, so it counts as complete.
+          var downloadPercentage = progressSnapshot.TotalBytesToDownload == 0 ? 1 :
+                                   (double)progressSnapshot.CurrentBytesDownloaded /
                                    (double)progressSnapshot.TotalBytesToDownload;
 
-          var writingPercentage = (double)progressSnapshot.CurrentFilesWritten /
+          var writingPercentage = progressSnapshot.TotalFilesToWrite == 0 ? 1 :
+                                  (double)progressSnapshot.CurrentFilesWritten /
                                   (double)progressSnapshot.TotalFilesToWrite;
 
           // Download and file writing weigh equally, e.g. 50% of bytes and 0 of 10 files gives
@@ -113,7 +114,8 @@ public class UpdateRunnerHostedService : BackgroundService
         // applied configuration.
         _productService.InitialiseProducts();
         await cts.CancelAsync();
-        await progressTask;
+        // The loop ends by its cancellation, which is not an error here.
+        await progressTask.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
       }
       catch (OperationCanceledException)
       {

@@ -61,19 +61,21 @@ public class UpdateService : IUpdateService
         _logger = logger;
 
         _apiClient = new SylaniaApiClient(new HttpClient(), _authService);
-        // Started without awaiting, so a failed scan after login surfaces only on the returned
-        // task.
-        _authService.OnLoginSuccess += (_, _) => { Task.Factory.StartNew(FetchLatestAndScan); };
+        // Started without awaiting; a failed scan after login is logged.
+        _authService.OnLoginSuccess += (_, _) => { ScanInBackground(); };
     }
+
+    private void ScanInBackground() =>
+        Task.Run(FetchLatestAndScan).ContinueWith(t => _logger.LogError(t.Exception, "Scanning for updates failed"),
+            TaskContinuationOptions.OnlyOnFaulted);
 
     public ChannelReader<UpdateQueueItem> UpdateQueueItems => _updatePlanChannel.Reader;
 
     public async Task FetchLatestAndScan()
     {
-        // This flag is a plain bool set after the check, so two callers arriving together can both
-        // pass it; it is also never reset when the version fetch or planning throws, which blocks
-        // later scans.
-        if (_isScanning)
+        // The flag is checked and set in one step, so two callers arriving together can't both pass
+        // it; it is reset when the scan ends, also when the version fetch or planning throws.
+        if (Interlocked.Exchange(ref _isScanning, true))
         {
             _logger.LogWarning("Already scanning, can't scan twice");
             return;
@@ -98,44 +100,49 @@ public class UpdateService : IUpdateService
         }
 
         var versionStopwatch = Stopwatch.StartNew();
-        var result = await _apiClient.GetVersionsAsync();
-        Versions.Clear();
-        // Newest first by date, so First() below picks the latest release.
-        Versions.AddRange(result.Versions.OrderByDescending(q => q.Date));
-        VersionsChanged?.Invoke(this, EventArgs.Empty);
-
-        // First throws when the override names a version that is not in the list, and also when
-        // the list is empty.
-        var latestVersion = VersionOverride != null
-            ? Versions.First(q => q.VersionId == VersionOverride)
-            : Versions.First();
-        _logger.LogInformation("Latest version: {Version} ({VersionId})", latestVersion.Version,
-            latestVersion.VersionId);
-
-        var isAllUpToDate = true;
-        foreach (var ownedProduct in _productService.OwnedProducts)
+        try
         {
-            var version = ownedProduct.Instance?.Version;
-            // Only an exact version match counts as up to date; any product without an instance or
-            // on another version sends every owned product through planning.
-            if (version != null && version == System.Version.Parse(latestVersion.Version))
-                ownedProduct.State = new InstalledState(version);
+            var result = await _apiClient.GetVersionsAsync();
+            Versions.Clear();
+            // Newest first by date, so First() below picks the latest release.
+            Versions.AddRange(result.Versions.OrderByDescending(q => q.Date));
+            VersionsChanged?.Invoke(this, EventArgs.Empty);
+
+            // First throws when the override names a version that is not in the list, and also when
+            // the list is empty.
+            var latestVersion = VersionOverride != null
+                ? Versions.First(q => q.VersionId == VersionOverride)
+                : Versions.First();
+            _logger.LogInformation("Latest version: {Version} ({VersionId})", latestVersion.Version,
+                latestVersion.VersionId);
+
+            var isAllUpToDate = true;
+            foreach (var ownedProduct in _productService.OwnedProducts)
+            {
+                var version = ownedProduct.Instance?.Version;
+                // Only an exact version match counts as up to date; any product without an instance or
+                // on another version sends every owned product through planning.
+                if (version != null && version == System.Version.Parse(latestVersion.Version))
+                    ownedProduct.State = new InstalledState(version);
+                else
+                    isAllUpToDate = false;
+            }
+
+            _logger.LogInformation("Got new version information in {Time:c}", versionStopwatch.Elapsed);
+
+            if (isAllUpToDate)
+            {
+                _logger.LogInformation("All products are up to date");
+            }
             else
-                isAllUpToDate = false;
+            {
+                await FetchManifestAndPlan(latestVersion);
+            }
         }
-
-        _logger.LogInformation("Got new version information in {Time:c}", versionStopwatch.Elapsed);
-
-        if (isAllUpToDate)
+        finally
         {
-            _logger.LogInformation("All products are up to date");
+            _isScanning = false;
         }
-        else
-        {
-            await FetchManifestAndPlan(latestVersion);
-        }
-
-        _isScanning = false;
     }
 
     public async Task FetchManifestAndPlan(VersionDto version)
@@ -188,8 +195,8 @@ public class UpdateService : IUpdateService
             _logger.LogInformation(
                 "Initial plan completed for {Product}. {UpdateFiles} files to update, {RemoveFiles} files to remove",
                 product.Slug, updatePlan.UpdateFiles.Count, updatePlan.RemoveFiles.Count);
-            // A plan that only removes files still counts as installed here.
-            InstallState state = updatePlan.UpdateFiles.Count == 0
+            // Only a plan with nothing to write or remove counts as installed here.
+            InstallState state = updatePlan.UpdateFiles.Count == 0 && updatePlan.RemoveFiles.Count == 0
                 ? new InstalledState(new System.Version(version.Version))
                 : new PackageAvailableState(new System.Version(version.Version), updatePlan);
             product.State = state;
@@ -219,7 +226,7 @@ public class UpdateService : IUpdateService
         }
 
         // fetch latest to ensure the update button shows "Install X" and not "Update to X"
-        Task.Factory.StartNew(FetchLatestAndScan);
+        ScanInBackground();
     }
 
     public void EnqueueUpdate(UpdateQueueItem item)
@@ -251,7 +258,8 @@ public class UpdateService : IUpdateService
         {
             if (!manifestCache.TryGetValue(depot.ManifestSignedUrl, out var manifest))
             {
-                var stream = await new HttpClient().GetStreamAsync(depot.ManifestSignedUrl, token);
+                using var client = new HttpClient();
+                var stream = await client.GetStreamAsync(depot.ManifestSignedUrl, token);
                 await using (stream)
                 {
                     manifest = Serializer.Deserialize<Manifest>(stream);
@@ -301,7 +309,8 @@ public class UpdateService : IUpdateService
         // Names are compared without the ".exe" extension and ignoring case, which matches how
         // ProcessName reports them.
         foreach (var process in runningProcesses)
-            if (forbiddenProcessNames.Any(q => process.ProcessName.Equals(q, StringComparison.OrdinalIgnoreCase)))
-                throw new UpdateFailedException(process.ProcessName + ".exe is running. It must be closed before updating.");
+            using (process)
+                if (forbiddenProcessNames.Any(q => process.ProcessName.Equals(q, StringComparison.OrdinalIgnoreCase)))
+                    throw new UpdateFailedException(process.ProcessName + ".exe is running. It must be closed before updating.");
     }
 }
