@@ -57,7 +57,6 @@ public sealed class PackageDbContextFactoryBuilder : IPackageDbContextFactoryBui
                     context.Database.EnsureCreated();
                 }
             }
-            context.Dispose();
         }
 
         if (_packageDbMode is PackageDbMode.InMemory)

@@ -82,7 +82,6 @@ public class UpdateService : IUpdateService
         }
 
         _logger.LogInformation("Checking for new versions");
-        _isScanning = true;
 
         // Reset all states so we can start from a clean slate
         foreach (var product in _productService.Products)

@@ -132,7 +132,7 @@ public class BundleRangeDownloader : IDisposable
         var expectedLength = request.ChunkRanges.Sum(x => (int)x.CompressedSize);
 
         // A response that fails these checks is disposed, as no consumer will read it.
-        if (!contentLength.HasValue || contentLength.Value != expectedLength)
+        if (contentLength != expectedLength)
             response.Dispose();
 
         if (!contentLength.HasValue)
