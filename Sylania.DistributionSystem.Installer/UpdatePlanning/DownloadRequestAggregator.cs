@@ -24,15 +24,15 @@ public sealed class DownloadRequestAggregator
     /// </summary>
     public List<DownloadRequest> Aggregate(IList<ManifestChunk> manifestChunks)
     {
-        var request = new List<DownloadRequest>();
+        var requests = new List<DownloadRequest>();
         
         foreach (var bundleChunks in manifestChunks.GroupBy(x => x.BundleHash))
         {
-            var descBundleChunks = bundleChunks.OrderBy(b => b.BundleOffset);
+            var sortedBundleChunks = bundleChunks.OrderBy(b => b.BundleOffset);
             DownloadRequest? currentRequest = null;
             ulong currentOffset = 0;
             // Chunks with the same bundle offset are requested only once.
-            foreach (var chunk in descBundleChunks.DistinctBy(x => x.BundleOffset))
+            foreach (var chunk in sortedBundleChunks.DistinctBy(x => x.BundleOffset))
             {
                 // Only exact adjacency extends a request. For example, a chunk at 0 of size 100
                 // and one at 100 of size 50 give a request from 0 to 150, while a chunk at 160
@@ -70,11 +70,11 @@ public sealed class DownloadRequestAggregator
                         ]
                     };
                     currentOffset = chunk.ChunkCompressedSize;
-                    request.Add(currentRequest);
+                    requests.Add(currentRequest);
                 }
             }
         }
 
-        return request;
+        return requests;
     }
 }

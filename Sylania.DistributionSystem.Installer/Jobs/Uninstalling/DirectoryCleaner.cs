@@ -50,11 +50,11 @@ public sealed class DirectoryCleaner {
     private bool RemoveEmptyDirectoriesRecursively(UPath dir) {
         // Entries are listed before the loop, so deleting subfolders does not change the
         // collection being enumerated.
-        List<FileSystemEntry> directories = _fileSystem.EnumerateFileSystemEntries(dir).ToList();
+        List<FileSystemEntry> entries = _fileSystem.EnumerateFileSystemEntries(dir).ToList();
         bool removeParent = true;
-        foreach (FileSystemEntry directory in directories) {
-            if (_fileSystem.DirectoryExists(directory.Path)) {
-                if (!RemoveEmptyDirectoriesRecursively(directory.Path)) {
+        foreach (FileSystemEntry entry in entries) {
+            if (_fileSystem.DirectoryExists(entry.Path)) {
+                if (!RemoveEmptyDirectoriesRecursively(entry.Path)) {
                     removeParent = false;
                 }
             } else {

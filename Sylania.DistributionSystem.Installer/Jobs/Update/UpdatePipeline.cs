@@ -56,12 +56,12 @@ public sealed class UpdatePipeline(
 
         var downloaderChannel = Channel.CreateUnbounded<DTOs.RequestData>();
 
-        var decompressorChanel = Channel.CreateUnbounded<List<ulong>>();
+        var decompressorChannel = Channel.CreateUnbounded<List<ulong>>();
 
         var downloader = _bundleRangeDownloader.StartAsync(plan.DownloadRequests, statsReporter, downloaderChannel.Writer,
             cancellationToken);
 
-        var compressorManagerTask = _compressionManager.StartAsync(downloaderChannel.Reader, decompressorChanel.Writer,
+        var compressorManagerTask = _compressionManager.StartAsync(downloaderChannel.Reader, decompressorChannel.Writer,
             statsReporter, downloadSpeedCalculator, chunkStore, 3, cancellationToken);
         var stages = new[] { downloader, compressorManagerTask }.WhenAllOrFaulted();
 

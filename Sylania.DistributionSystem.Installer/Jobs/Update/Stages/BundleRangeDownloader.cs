@@ -102,12 +102,12 @@ public class BundleRangeDownloader : IDisposable
                     _logger.LogDebug("Downloader {Count}/{Total} requests completed", requestsCompleted, totalRequests);
                 });
 
-            var duraiton = Stopwatch.GetElapsedTime(startTime);
-            statsReporter.ReportCompletionTime("Downloader", duraiton);
+            var duration = Stopwatch.GetElapsedTime(startTime);
+            statsReporter.ReportCompletionTime("Downloader", duration);
             // Completing the writer tells the decompressors that no more data follows; on an error
             // the catch below completes it.
             output.Complete();
-            _logger.LogDebug("Downloader Finished in {Time:c}", duraiton);
+            _logger.LogDebug("Downloader Finished in {Time:c}", duration);
         }
         catch (Exception ex)
         {

@@ -12,7 +12,7 @@ public sealed class CompressionManager(ILogger<CompressionManager> logger)
 
 	public async Task StartAsync(ChannelReader<RequestData> channelReader, ChannelWriter<List<ulong>> channelWriter,
 		StatsReporter statsReporter, DownloadSpeedCalculator downloadSpeedCalculator, ChunkStore chunkStore,
-		int compressorCount,
+		int decompressorCount,
 		CancellationToken cancellationToken = default)
 	{
 		var startTime = Stopwatch.GetTimestamp();
@@ -21,11 +21,11 @@ public sealed class CompressionManager(ILogger<CompressionManager> logger)
 		{
 			// Each worker drains the shared reader, so every item goes to exactly one worker and
 			// output order across workers is not kept.
-			var compressors = Enumerable.Range(0, compressorCount)
-				.Select(_ => StartCompressor(channelReader, channelWriter, statsReporter, downloadSpeedCalculator,
+			var decompressors = Enumerable.Range(0, decompressorCount)
+				.Select(_ => StartDecompressor(channelReader, channelWriter, statsReporter, downloadSpeedCalculator,
 					chunkStore, cancellationToken)).ToArray();
 
-			await TaskExt.WhenAllOrFaulted(compressors);
+			await TaskExt.WhenAllOrFaulted(decompressors);
 		}
 		finally
 		{
@@ -40,7 +40,7 @@ public sealed class CompressionManager(ILogger<CompressionManager> logger)
 		_logger.LogDebug("Decompressor Finished in {Time:c}", executionTime);
 	}
 
-	private async Task StartCompressor(ChannelReader<RequestData> channelReader,
+	private async Task StartDecompressor(ChannelReader<RequestData> channelReader,
 		ChannelWriter<List<ulong>> channelWriter, StatsReporter statsReporter,
 		DownloadSpeedCalculator downloadSpeedCalculator, ChunkStore chunkStore,
 		CancellationToken cancellationToken = default)

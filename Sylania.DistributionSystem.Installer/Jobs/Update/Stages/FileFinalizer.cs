@@ -65,11 +65,11 @@ public sealed class FileFinalizer {
             dbContext.RemoveRange(oldChunksQuery);
             // FirstAsync throws when no row exists; a slice write is expected to have created it
             // earlier.
-            InstalledFile file = await dbContext.InstalledFiles.FirstAsync(f => f.PathId == pathId, token);
-            file.Status           = InstalledFileStatus.Installed;
-            file.FileHash         = hash;
-            file.FileSize         = (long)fileUpdate.ExpectedSize;
-            file.LastModifiedTime = fileUpdate.LastModifiedTime;
+            InstalledFile installedFile = await dbContext.InstalledFiles.FirstAsync(f => f.PathId == pathId, token);
+            installedFile.Status           = InstalledFileStatus.Installed;
+            installedFile.FileHash         = hash;
+            installedFile.FileSize         = (long)fileUpdate.ExpectedSize;
+            installedFile.LastModifiedTime = fileUpdate.LastModifiedTime;
             await dbContext.SaveChangesAsync(token);
         });
     }

@@ -56,11 +56,11 @@ public sealed class SliceWriter
         statsReporter.ReportBytesWritten(slice.Size);
         await dbWriter.QueueWriteAsync(async (dbContext, token) => {
             ulong              pathId   = IdGenerator.GeneratePathId(fullPath);
-            InstalledFile? installFile = await dbContext.InstalledFiles.FirstOrDefaultAsync(f => f.PathId == pathId, token);
+            InstalledFile? installedFile = await dbContext.InstalledFiles.FirstOrDefaultAsync(f => f.PathId == pathId, token);
             // The first slice of a new file creates its row, in Updating status with zero size and
             // hash until the finalizer sets them.
-            if (installFile == null) {
-                installFile = new InstalledFile() {
+            if (installedFile == null) {
+                installedFile = new InstalledFile() {
                                                       PathId           = pathId,
                                                       DepotId          = slice.DepotId,
                                                       Status           = InstalledFileStatus.Updating,
@@ -69,13 +69,13 @@ public sealed class SliceWriter
                                                       FileSize         = 0,
                                                       FileHash         = 0
                                                   };
-                dbContext.InstalledFiles.Add(installFile);
+                dbContext.InstalledFiles.Add(installedFile);
             }
 
             // A preallocated file moves to Updating once real data is written; other statuses are
             // left as they are.
-            if (installFile.Status == InstalledFileStatus.Preallocated) {
-                installFile.Status = InstalledFileStatus.Updating;
+            if (installedFile.Status == InstalledFileStatus.Preallocated) {
+                installedFile.Status = InstalledFileStatus.Updating;
             }
 
             foreach (SliceChunk sliceChunk in slice.Chunks) {
