@@ -38,8 +38,7 @@ public sealed class PackageDbContextFactory : IPackageDbContextFactory, IAsyncDi
     /// </summary>
     public PackageDbContext CreateDbContext()
     {
-        var context = new PackageDbContext(_optionsBuilder.Options);
-        return context;
+        return new PackageDbContext(_optionsBuilder.Options);
     }
 
     public void Dispose()

@@ -76,11 +76,10 @@ public sealed class PackageDbContextFactoryBuilder : IPackageDbContextFactoryBui
         }
         else
         {
-            var fullPath = databasePath;
             // Shared cache with pooling turned off.
             var csb = new SqliteConnectionStringBuilder
             {
-                DataSource = "file:" + fullPath, // full path & filename
+                DataSource = "file:" + databasePath, // full path & filename
                 Cache = SqliteCacheMode.Shared, // shared cache
                 Pooling = false // <-- disable Ado.Net pooling
             };

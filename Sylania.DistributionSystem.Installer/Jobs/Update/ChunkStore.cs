@@ -84,10 +84,7 @@ public sealed class ChunkStore
 
 	public void Add(ulong hash, ArrayChunkData chunkData)
 	{
-		if (!_chunkCache.TryAdd(hash, chunkData))
-		{
-			_chunkCache.ContainsKey(hash);
-		}
+		_chunkCache.TryAdd(hash, chunkData);
 
 		// Notify tasks that are waiting for all chunks
 		foreach (var kvp in _completionSources)

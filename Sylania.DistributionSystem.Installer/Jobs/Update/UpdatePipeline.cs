@@ -54,7 +54,7 @@ public sealed class UpdatePipeline(
         DownloadSpeedCalculator downloadSpeedCalculator = new(statsReporter);
         var downloadSpeedMonitor = downloadSpeedCalculator.MonitorDownloadSpeed(cancellationToken);
 
-        var downloaderChannel = Channel.CreateUnbounded<DTOs.RequestData>();
+        var downloaderChannel = Channel.CreateUnbounded<RequestData>();
 
         var decompressorChannel = Channel.CreateUnbounded<List<ulong>>();
 

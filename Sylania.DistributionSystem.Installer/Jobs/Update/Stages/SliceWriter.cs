@@ -45,8 +45,7 @@ public sealed class SliceWriter
                 chunkStore.UpdateReferenceCount(sliceChunk.ChunkHash);
             }
             // Only the first slice.Size bytes are written, even when the shared buffer is larger.
-            ReadOnlyMemory<byte> sliceData = sliceBuffer.Slice(0, (int)slice.Size);
-            return sliceData;
+            return sliceBuffer.Slice(0, (int)slice.Size);
         }
 
         var sliceData = BuildSliceBuffer();
