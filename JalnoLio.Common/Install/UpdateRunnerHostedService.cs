@@ -64,11 +64,11 @@ public class UpdateRunnerHostedService : BackgroundService
           // A part with a zero total has nothing left to do, so it counts as complete.
           var downloadPercentage = progressSnapshot.TotalBytesToDownload == 0 ? 1 :
                                    (double)progressSnapshot.CurrentBytesDownloaded /
-                                   (double)progressSnapshot.TotalBytesToDownload;
+                                   progressSnapshot.TotalBytesToDownload;
 
           var writingPercentage = progressSnapshot.TotalFilesToWrite == 0 ? 1 :
                                   (double)progressSnapshot.CurrentFilesWritten /
-                                  (double)progressSnapshot.TotalFilesToWrite;
+                                  progressSnapshot.TotalFilesToWrite;
 
           // Download and file writing weigh equally, e.g. 50% of bytes and 0 of 10 files gives
           // 25%.
@@ -98,16 +98,15 @@ public class UpdateRunnerHostedService : BackgroundService
         await updatePipeline.Update(queueItem.UpdatePlan, statsReporter, cts.Token);
 
 
-        // Despite its name this holds depots; Distinct drops a depot listed under more than one
-        // product.
-        var products = _productService.Products
+        // Distinct drops a depot listed under more than one product.
+        var depots = _productService.Products
           .SelectMany(product => product.Depots)
           .Where(depot => queueItem.UpdatePlan.DepotIds.Contains(depot.Id))
           .Distinct()
           .ToList();
   
         // The last argument is true only when the product already has an instance.
-        await _depotConfiguration.RunInstallConfigurationAsync(products, queueItem.Version, queueItem.Product.Instance != null);
+        await _depotConfiguration.RunInstallConfigurationAsync(depots, queueItem.Version, queueItem.Product.Instance != null);
 
         _logger.LogInformation("Update completed for {PackageId}", queueItem.UpdatePlan.PackageId);
         // Products are reloaded only after the install settings have run, so the list reflects the

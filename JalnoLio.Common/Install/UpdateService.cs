@@ -195,10 +195,9 @@ public class UpdateService : IUpdateService
                 "Initial plan completed for {Product}. {UpdateFiles} files to update, {RemoveFiles} files to remove",
                 product.Slug, updatePlan.UpdateFiles.Count, updatePlan.RemoveFiles.Count);
             // Only a plan with nothing to write or remove counts as installed here.
-            InstallState state = updatePlan.UpdateFiles.Count == 0 && updatePlan.RemoveFiles.Count == 0
+            product.State = updatePlan.UpdateFiles.Count == 0 && updatePlan.RemoveFiles.Count == 0
                 ? new InstalledState(new System.Version(version.Version))
                 : new PackageAvailableState(new System.Version(version.Version), updatePlan);
-            product.State = state;
         }
     }
 
