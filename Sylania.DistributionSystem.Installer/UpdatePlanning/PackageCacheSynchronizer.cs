@@ -66,7 +66,7 @@ public sealed class PackageCacheSynchronizer
         var hasher = new XxHash64();
         foreach (var installedFile in installedFiles)
         {
-            // Cheap files that have vanished since the quick pass are skipped rather than failing
+            // Files that have vanished since the quick pass are skipped rather than failing
             // the open.
             if (!_fileSystem.FileExists(installedFile.FullPath))
                 continue;
